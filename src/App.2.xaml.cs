@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         bmp.Render(content);
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(bmp));
-        using var f = File.Create(Path.Combine(dir, name + ".png"));
+        using var f = File.Create(Path.Combine(shotDir, name + ".png"));
         enc.Save(f);
     }
 

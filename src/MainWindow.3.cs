@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         }));
         if (items.Count > 0) steps.Add((new StepRow($"Delete {items.Count} group(s) of unneeded files"), async () =>
         {
-            var result = await eng.Run("clean-run", new { ids = want });
+            var result = await eng.Run("clean-run", string.Join(",", want));
             double freed = 0;
             int n = 0;
             foreach (var e in result.EnumerateArray())
@@ -304,7 +304,7 @@ public partial class MainWindow : Window
                 // Each lambda gets its own step, so the three repair rows run their own arguments
                 // and not the last step's.
                 var step = t;
-                steps.Add((new StepRow(step.Title), () => RunPrivileged(step.Args)));
+                steps.Add((new StepRow(step.Title), () => RunPrivileged(step)));
             }
         }
         await RunSteps(name, level == 2, steps, disk0);

@@ -183,7 +183,7 @@ public partial class MainWindow
     if (record)
     {
       // Free bytes are divided by 2^30, so the value is in GiB.
-      History.Add(score, bad, warn, Vitals.Disk().free / 1_073_741_824.0);
+      History.Add(score, bad, warn, Vitals.Disk().Free / 1_073_741_824.0);
       Log.Write($"Health check: {bad} problem(s), {warn} to check, score {score}");
     }
 
@@ -215,20 +215,20 @@ public partial class MainWindow
     switch (it.Id)
     {
       case "crashes" or "dump": return ("Open crash analysis", () => { Show("toolbox"); Safe(() => Work("Reading the blue screen records...", CrashAnalysis)); });
-      case "appcrash": return ("Open reliability history", () => gm("perfmon.exe", "/rel"));
+      case "appcrash": return ("Open reliability history", () => OpenFromFinding("perfmon.exe", "/rel"));
       case "whea" or "temps": return ("Show temperatures", () => { Show("toolbox"); Safe(() => Work("Reading the sensors...", ShowSensors)); });
       case "smart": return ("Open drive details", () => { Show("toolbox"); Safe(() => Work("Reading the drives...", () => ShowTable("smart", "Drive details"))); });
       case "memtest": return ("Open the memory test...", () =>
       {
         if (Dialog.Confirm(this, "Open the memory test?", "The Windows memory test restarts the PC and tests the memory for about 20 minutes. Save your work first. Windows will ask when to restart.", null, "Open", false))
-          gm("mdsched.exe", "");
+          OpenFromFinding("mdsched.exe", "");
       });
-      case "uac": return ("Open the UAC setting", () => gm("UserAccountControlSettings.exe", ""));
-      case "accounts": return ("Open account settings", () => gm("ms-settings:otherusers", ""));
-      case "av" or "fw": return ("Open Windows Security", () => gm("windowsdefender:", ""));
-      case "tpm": return ("Open TPM management", () => gm("tpm.msc", ""));
-      case "backup": return ("Open backup settings", () => gm("ms-settings:backup", ""));
-      case "winver" or "updates" or "updfail" or "reboot": return ("Open Windows Update", () => gm("ms-settings:windowsupdate", ""));
+      case "uac": return ("Open the UAC setting", () => OpenFromFinding("UserAccountControlSettings.exe", ""));
+      case "accounts": return ("Open account settings", () => OpenFromFinding("ms-settings:otherusers", ""));
+      case "av" or "fw": return ("Open Windows Security", () => OpenFromFinding("windowsdefender:", ""));
+      case "tpm": return ("Open TPM management", () => OpenFromFinding("tpm.msc", ""));
+      case "backup": return ("Open backup settings", () => OpenFromFinding("ms-settings:backup", ""));
+      case "winver" or "updates" or "updfail" or "reboot": return ("Open Windows Update", () => OpenFromFinding("ms-settings:windowsupdate", ""));
       // This case is evaluated after the fixed cases above but must leave out "diskerr", which
       // goes to the disk check instead.
       case { } s when s.StartsWith("disk") && s != "diskerr":
@@ -236,14 +236,14 @@ public partial class MainWindow
       case "diskerr": return ("Go to the disk check", () => Show("repair"));
       case { } s when s.StartsWith("vol"): return ("Go to Clean-up", () => Show("clean"));
       case "ram": return ("See what is using memory", () => Show("startup"));
-      case { } s when s.StartsWith("gpu") || s == "devices": return ("Open Device Manager", () => gm("devmgmt.msc", ""));
-      case "syslog": return ("Open Event Viewer", () => gm("eventvwr.msc", ""));
+      case { } s when s.StartsWith("gpu") || s == "devices": return ("Open Device Manager", () => OpenFromFinding("devmgmt.msc", ""));
+      case "syslog": return ("Open Event Viewer", () => OpenFromFinding("eventvwr.msc", ""));
       case "bios":
         // The text before ", BIOS version" is taken as the PC model. If the marker is missing, the
         // whole summary is searched.
         string model = it.Summary.Split(", BIOS version")[0];
         // The query is escaped because the model text can contain spaces and symbols.
-        return ("Search for BIOS updates", () => gm("https://www.bing.com/search?q=" + Uri.EscapeDataString(model + " BIOS download support"), ""));
+        return ("Search for BIOS updates", () => OpenFromFinding("https://www.bing.com/search?q=" + Uri.EscapeDataString(model + " BIOS download support"), ""));
       default: return null;
     }
   }

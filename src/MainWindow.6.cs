@@ -181,7 +181,7 @@ public partial class MainWindow : Window
                         : Ui.Pill("Standard", "Muted");
             // An empty How means there is nothing to explain, so only the badge is shown with no
             // link.
-            UIElement right = p.How == "" ? badge : RightSide(badge, Small("How to change it", () => Ui.Info(this, p.Browser, p.How + "\n\nThree things to check:\n1. \"Send a Do Not Track request\" should be on.\n2. A stricter tracking protection level such as Strict, where you can choose one.\n3. The cookie behaviour: \"Block third-party cookies\" in Chrome, Edge or Brave, or Total Cookie Protection in Firefox.\n\nChanging it never stops a site working; if some site breaks, switch it back and write to the company that made it.")));
+            UIElement right = p.How == "" ? badge : RightSide(badge, Small("How to change it", () => Dialog.Info(this, p.Browser, p.How + "\n\nThree things to check:\n1. \"Send a Do Not Track request\" should be on.\n2. A stricter tracking protection level such as Strict, where you can choose one.\n3. The cookie behaviour: \"Block third-party cookies\" in Chrome, Edge or Brave, or Total Cookie Protection in Firefox.\n\nChanging it never stops a site working; if some site breaks, switch it back and write to the company that made it.")));
             privHost.Children.Add(InfoRow(p.Browser, p.Summary, right));
         }
 

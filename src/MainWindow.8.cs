@@ -489,6 +489,9 @@ namespace CareDesk
                 result.Foreground = Ui.R("Amber");
             }
 
+            // Shows how far the running step has got, for example "Working... 45%".
+            public void Busy(string text) => result.Text = text;
+
             /// <summary>
             /// A failed step is shown in amber, not red.
             /// </summary>
@@ -501,6 +504,5 @@ namespace CareDesk
             }
         }
 
-        private partial record Prog(string Name, string Publisher, string Version, double Bytes, string Installed, string Uninstall, string Location);
     }
 }

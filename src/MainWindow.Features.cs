@@ -63,10 +63,10 @@ public partial class MainWindow
             System.Windows.Automation.AutomationProperties.SetName(card, p.Name + " colour scheme, " + (p.Light ? "light" : "dark"));
             // Only the border of the chosen tile turns blue and 2 thick. All the others return to
             // the 1-thick line colour.
-            card.MouseLeftButtonUp += (_, _) => { chosen = p.Name; foreach (var (t, tp) in tiles) t.BorderBrush = Ui.R(tp.Name == chosen ? "Blue" : "Line", tp.Name == chosen ? 2 : 1); };
+            card.MouseLeftButtonUp += (_, _) => { chosen = p.Name; Highlight(); };
             // Enter and Space do the same as a click, so the tiles work from the keyboard. The key
             // is marked handled so it does not also reach the parent.
-            card.KeyDown += (_, k) => { if (k.Key == System.Windows.Input.Key.Enter || k.Key == System.Windows.Input.Key.Space) { k.Handled = true; chosen = p.Name; foreach (var (t, tp) in tiles) t.BorderBrush = Ui.R(tp.Name == chosen ? "Blue" : "Line", tp.Name == chosen ? 2 : 1); } };
+            card.KeyDown += (_, k) => { if (k.Key == System.Windows.Input.Key.Enter || k.Key == System.Windows.Input.Key.Space) { k.Handled = true; chosen = p.Name; Highlight(); } };
             tiles.Add((card, p));
             grid.Children.Add(card);
         }
@@ -74,7 +74,10 @@ public partial class MainWindow
         void Highlight()
         {
             foreach (var (t, tp) in tiles)
-                t.BorderBrush = Ui.R(tp.Name == chosen ? "Blue" : "Line", tp.Name == chosen ? 2 : 1);
+            {
+                t.BorderBrush = Ui.R(tp.Name == chosen ? "Blue" : "Line");
+                t.BorderThickness = new Thickness(tp.Name == chosen ? 2 : 1);
+            }
         }
         // This runs once all tiles exist, because the loop has to fill the list before any border
         // can be set.

@@ -265,7 +265,7 @@ public partial class MainWindow
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var left = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        left.Children.Add(Ui.T(title, 15, "Text", weight: true));
+        left.Children.Add(Ui.T(title, 15, "Text", bold: true));
         var body = Ui.T(text, 13, "Muted", false);
         // The right margin keeps the wording clear of the buttons.
         body.Margin = new Thickness(0, 4, 20, 0);

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 
     // ---------------- Clean-up ----------------
 
-    const string RestoreArgs =
+    internal const string RestoreArgs =
         "-NoProfile -Command \"try { Checkpoint-Computer -Description 'CareDesk restore point' " +
         "-RestorePointType MODIFY_SETTINGS -ErrorAction Stop -WarningVariable w -WarningAction SilentlyContinue; " +
         "if ($w) { $w | ForEach-Object { $_.Message }; exit 2 } else { 'Restore point created.' } } " +
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
 
         // The free-space value is read before the restore point and the clean-up, so the before
         // and after lines in the report cover both steps.
-        double before = Vitals.Disk().FreePct;
+        double before = Vitals.Disk().Free;
         if (restore)
         {
             statusText.Text = "Creating a restore point...";
@@ -311,7 +311,7 @@ public partial class MainWindow : Window
         // Rescanning straight after the clean-up refreshes the sizes and resets the ticks to their
         // defaults before the report is shown.
         await ScanClean();
-        double after = Vitals.Disk().FreePct;
+        double after = Vitals.Disk().Free;
         lines.Add("");
         lines.Add("Free space before: " + Engine.SizeText(before));
         lines.Add("Free space now: " + Engine.SizeText(after));

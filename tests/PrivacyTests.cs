@@ -1,0 +1,9 @@
+using Xunit;
+
+namespace CareDesk.Tests;
+
+public class PrivacyTests
+{
+    [Fact]
+    public void SelfTestRemovesOnlyTrackersAndOnlyTheChosenNotification() => Privacy.SelfTest();
+}
