@@ -57,7 +57,7 @@ public partial class Engine
     {
         foreach (var p in Privacy.Profiles().Where(p => p.Browser != "Firefox"))
             foreach (var c in new[] { "Cache", "Code Cache", "GPUCache" })
-                yield return (Path.Combine(ProfileFolder(p), c), "*", true);
+                yield return (Path.Combine(Privacy.ProfileDir(p), c), "*", true);
         var ff = Path.Combine(AppDataLocal, @"Mozilla\Firefox\Profiles");
         if (Directory.Exists(ff))
             foreach (var p in Directory.GetDirectories(ff)) yield return (Path.Combine(p, "cache2"), "*", true);

@@ -76,7 +76,7 @@ public partial class Engine
         var rows = new List<string[]>();
         foreach (var p in Privacy.Profiles())
         {
-            var dir = ProfileFolder(p);
+            var dir = Privacy.ProfileDir(p);
             if (p.Browser == "Firefox")
             {
                 try
@@ -127,14 +127,4 @@ public partial class Engine
     // A string property, or "" when it is missing or not a string.
     static string JsonText(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-
-    /// <summary>
-    /// The profile folder a browser's cookie file belongs to: Chromium keeps it in Profile\Network\Cookies
-    /// or, before that, Profile\Cookies; Firefox keeps it in the profile folder itself.
-    /// </summary>
-    static string ProfileFolder(BrowserProfile p)
-    {
-        var dir = Path.GetDirectoryName(p.File)!;
-        return Path.GetFileName(dir) == "Network" ? Path.GetDirectoryName(dir)! : dir;
-    }
 }

@@ -362,7 +362,7 @@ public static class Privacy
     // ---------- stopping pages asking to send notifications ----------
 
     /// <summary>The profile folder a Chromium cookie file belongs to.</summary>
-    private static string ProfileDir(BrowserProfile p)
+    internal static string ProfileDir(BrowserProfile p)
     {
         var dir = Path.GetDirectoryName(p.File)!;
         // Cookies in Profile\Network\Cookies and in the older Profile\Cookies both lead back to
