@@ -427,8 +427,6 @@ public partial class Engine
         [22631] = (new(2025, 11, 11), new(2026, 11, 10)), // 23H2
         [26100] = (new(2026, 10, 13), new(2027, 10, 12)), // 24H2
         [26200] = (new(2027, 10, 12), new(2028, 10, 10)), // 25H2
-        [26300] = (new(2028, 10, 10), new(2029, 10, 9)),  // 26H2
-        [28000] = (new(2028, 3, 14), new(2029, 3, 13)),   // 26H1, only on new PCs
     };
 
     static HealthItem WindowsVersion()
