@@ -304,7 +304,7 @@ public partial class Engine
             return Outcome(c.Code == 0 ? "" : "Windows did not add the scheduled task: " + c.Output.Trim());
         }
         catch (Exception e) { return Outcome("The scheduled task could not be changed: " + e.Message); }
-        finally { if (file != null) File.Delete(file); }
+        finally { if (file != null) try { File.Delete(file); } catch { } }
     }
 
     // A browser's own processes in this sign-in session: its program, run from its own install

@@ -97,8 +97,10 @@ public partial class Engine
     /// </summary>
     static object Quick(string since)
     {
-        var from = DateTime.ParseExact(since, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-        string after = $"TimeCreated[@SystemTime >= '{from.ToUniversalTime():yyyy-MM-ddTHH:mm:ss}.000Z']";
+        // The tray writes the time in this PC's own culture (its calendar and time separator), so it
+        // is read back the same way; the event log wants it in the invariant form, in UTC.
+        var from = DateTime.ParseExact(since, "yyyy-MM-ddTHH:mm:ss", CultureInfo.CurrentCulture);
+        string after = $"TimeCreated[@SystemTime >= '{from.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)}.000Z']";
         var found = new List<object>();
         // Each source is read on its own, so one that fails (a missing log, no rights) is skipped and
         // the others are still reported.

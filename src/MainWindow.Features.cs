@@ -160,6 +160,8 @@ public partial class MainWindow
             Dialog.Info(this, "Thank you", "The licence key was accepted. Every part of CareDesk is unlocked on this PC.");
             // The banner exists only if BuildTrialBanner ran, so it is hidden only when present.
             if (trialBanner != null) trialBanner.Visibility = System.Windows.Visibility.Collapsed;
+            // A page that showed the locked page opens now.
+            Show(current);
         }
         else Dialog.Info(this, "That key was not accepted", "Check for a mistyped character and try again. The letters I, L, O and U are never used in keys; the digits 0 and 1 are.");
     }

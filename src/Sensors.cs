@@ -26,20 +26,24 @@ public static class Sensors
             foreach (var z in Get(@"root\WMI", "SELECT InstanceName, CurrentTemperature FROM MSAcpi_ThermalZoneTemperature"))
             {
                 // Tenths of a kelvin: for example, 3132 is 313.2 K, which is 40.05 °C. A zone that
-                // reports 0 has no real reading.
+                // reports 0 °C (2732) or less has no real reading.
                 double c = Convert.ToDouble(z["CurrentTemperature"]) / 10 - 273.15;
-                if (c > 0) list.Add(new("Processor and board", "Thermal zone " + z["InstanceName"]?.ToString()?.Split('\\')[^1], "CPU", c));
+                if (c > 1) list.Add(new("Processor and board", "Thermal zone " + z["InstanceName"]?.ToString()?.Split('\\')[^1], "CPU", c));
             }
         });
         Try(() =>
         {
             foreach (var d in Get(@"root\Microsoft\Windows\Storage", "SELECT * FROM MSFT_PhysicalDisk"))
-                foreach (ManagementObject r in d.GetRelated("MSFT_StorageReliabilityCounter"))
+                // A drive that keeps no reliability counters (many USB drives) does not hide the others.
+                Try(() =>
                 {
-                    // A drive that does not report its temperature gives 0.
-                    double c = Convert.ToDouble(r["Temperature"]);
-                    if (c > 0) list.Add(new(d["FriendlyName"]?.ToString() ?? "Drive", "Drive temperature", "Drive", c));
-                }
+                    foreach (ManagementObject r in d.GetRelated("MSFT_StorageReliabilityCounter"))
+                    {
+                        // A drive that does not report its temperature gives 0.
+                        double c = Convert.ToDouble(r["Temperature"]);
+                        if (c > 0) list.Add(new(d["FriendlyName"]?.ToString() ?? "Drive", "Drive temperature", "Drive", c));
+                    }
+                });
         });
         Try(() =>
         {
