@@ -44,15 +44,16 @@ public class ConsolePanel
     /// <summary>
     /// Runs file with args and returns its exit code, or -1 when it could not start (the reason is
     /// shown). Writes the title first; append false clears earlier output. unicode reads the output as
-    /// UTF-16 (sfc writes that); otherwise it is read in the console's OEM code page.
+    /// UTF-16 (sfc writes that); winget's is read as UTF-8, which it writes when redirected; any other
+    /// program's is read in the system's OEM code page.
     /// </summary>
     public async Task<int> Run(string title, string file, string args, bool unicode, bool append)
     {
         if (!append) { all.Clear(); box.Clear(); }
         open = -1;
         Show(title, false);
-        // App.OnStartup registers the code-page provider, without which .NET knows no OEM code page.
-        var enc = unicode ? Encoding.Unicode : Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+        var enc = unicode ? Encoding.Unicode
+            : Path.GetFileNameWithoutExtension(file).Equals("winget", StringComparison.OrdinalIgnoreCase) ? Encoding.UTF8 : Engine.Oem;
         var psi = new ProcessStartInfo(file, args)
         {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,

@@ -66,7 +66,8 @@ public partial class MainWindow
         main.Children.Add(status);
         main.Children.Add(host);
 
-        var root = new Grid { LayoutTransform = new ScaleTransform(Theme.Scale, Theme.Scale) };
+        // The Grid carries the background too: --shot pictures render the window's Content, not the Window.
+        var root = new Grid { Background = Ui.R("Bg"), LayoutTransform = new ScaleTransform(Theme.Scale, Theme.Scale) };
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(224) });
         root.ColumnDefinitions.Add(new ColumnDefinition());
         root.Children.Add(Sidebar());
