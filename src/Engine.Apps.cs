@@ -227,22 +227,34 @@ public partial class Engine
                 : new { ok = false, rows, error = $"winget could not check for updates (code 0x{r.Code:X8}). {why}".Trim() };
         }
         // The header's words are localised, so only their positions are used: each column starts
-        // where a header word starts. Long names are cut short by winget with "…" and stay in
-        // their column.
-        string header = lines[dashes - 1];
-        var starts = Enumerable.Range(0, header.Length).Where(i => header[i] != ' ' && (i == 0 || header[i - 1] == ' ')).ToList();
+        // where a header word starts. winget always leaves a space before a later column in each row,
+        // so a header word with a space in it (Korean "장치 ID") is told apart by the rows, whose
+        // cells run on beneath it. Only lines as long as the first row count here: every row ends in
+        // the source column. Long names are cut short by winget with "…" and stay in their column.
+        string header = Cells(lines[dashes - 1]);
+        var body = lines.Skip(dashes + 1).Select(Cells).ToList();
+        bool Gap(string l, int at) => l.Length < at || l[at - 1] == ' ';
+        var full = body.TakeWhile(l => l.Length >= body[0].Length).ToList();
+        var starts = Enumerable.Range(0, header.Length).Where(i => header[i] != ' ' && (i == 0 || header[i - 1] == ' ' && full.All(l => Gap(l, i)))).ToList();
         if (starts.Count < 4) return new { ok = false, rows, error = "winget answered in a layout CareDesk does not know." };
-        foreach (var line in lines.Skip(dashes + 1))
+        foreach (var line in body)
         {
-            // The table ends at the first line too short to reach the new version: a blank line
-            // or "2 upgrades available.". Notes about other packages, and a second table of those
-            // winget only updates when asked for by name, come after it.
-            if (line.Length <= starts[3]) break;
-            var cells = Enumerable.Range(0, 4).Select(c => line[starts[c]..Math.Min(line.Length, c + 1 < starts.Count ? starts[c + 1] : line.Length)].Trim()).ToArray();
+            // The table ends at the first line that is not a row: one too short to reach the new
+            // version (a blank line) or without a space before each later column, such as the
+            // closing "2 upgrades available." in any language. Notes about other packages, and a
+            // second table of those winget only updates when asked for by name, come after it.
+            if (line.Length <= starts[3] || !starts.Skip(1).All(s => Gap(line, s))) break;
+            var cells = Enumerable.Range(0, 4).Select(c => line[starts[c]..Math.Min(line.Length, c + 1 < starts.Count ? starts[c + 1] : line.Length)].Replace("\0", "").Trim()).ToArray();
             if (cells[1] != "") rows.Add(cells);
         }
         return new { ok = true, rows, error = "" };
     }
+
+    // A line of winget's output as it lies on screen, where winget pads its columns: a Chinese,
+    // Japanese or Korean letter (East Asian wide or full-width) takes two cells, so a "\0" follows
+    // each one for its second cell.
+    static string Cells(string line) => string.Concat(line.Select(c => c is >= '\u1100' and <= '\u115F' or >= '\u2E80' and <= '\uA4CF'
+        or >= '\uAC00' and <= '\uD7A3' or >= '\uF900' and <= '\uFAFF' or >= '\uFE30' and <= '\uFE4F' or >= '\uFF00' and <= '\uFF60' or >= '\uFFE0' and <= '\uFFE6' ? c + "\0" : c.ToString()));
 
     // Runs Windows' schtasks.exe with each value as its own argument.
     static (int Code, string Output) Schtasks(params string[] args)

@@ -74,7 +74,10 @@ public partial class Engine
         {
             if (!Directory.Exists(dir)) continue;
             List<FileInfo> files;
-            try { files = new DirectoryInfo(dir).EnumerateFiles(pattern, Inside(deep)).Where(f => a.MinDays == 0 || f.LastWriteTimeUtc < cutoff).ToList(); }
+            // A file copied or unpacked into Temp keeps its source's write time but is created anew, so
+            // its age counts from the later of the two: a setup's files unpacked a minute ago stay.
+            try { files = new DirectoryInfo(dir).EnumerateFiles(pattern, Inside(deep)).Where(f => a.MinDays == 0
+                || (f.CreationTimeUtc > f.LastWriteTimeUtc ? f.CreationTimeUtc : f.LastWriteTimeUtc) < cutoff).ToList(); }
             catch { continue; }
             foreach (var f in files) yield return (dir, f);
         }
@@ -176,8 +179,7 @@ public partial class Engine
         }
         catch (Exception e)
         {
-            var text = "Windows PowerShell could not be started to create a restore point: " + e.Message;
-            return new { ok = false, message = text, error = text };
+            return new { ok = false, message = "Windows PowerShell could not be started to create a restore point: " + e.Message };
         }
     }
 }

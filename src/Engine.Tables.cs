@@ -68,31 +68,15 @@ public partial class Engine
     }
 
     /// <summary>
-    /// One row per extension in each Chromium and Firefox profile that Privacy.Profiles finds, with
-    /// its name as the browser shows it in column 2. Firefox's own built-in add-ons are left out.
+    /// One row per extension in each Chromium profile that Privacy.Profiles finds, with its name as
+    /// the browser shows it in column 2.
     /// </summary>
     static object Extensions()
     {
         var rows = new List<string[]>();
-        foreach (var p in Privacy.Profiles())
+        foreach (var p in Privacy.Profiles().Where(p => p.Browser != "Firefox"))
         {
-            var dir = Privacy.ProfileDir(p);
-            if (p.Browser == "Firefox")
-            {
-                try
-                {
-                    using var doc = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, "extensions.json")));
-                    foreach (var a in doc.RootElement.GetProperty("addons").EnumerateArray())
-                    {
-                        if (JsonText(a, "type") != "extension" || JsonText(a, "location") is "app-builtin" or "app-system-defaults" or "app-system-addons") continue;
-                        var name = a.TryGetProperty("defaultLocale", out var l) ? JsonText(l, "name") : "";
-                        rows.Add(new[] { p.Browser, p.Profile, name != "" ? name : JsonText(a, "id"), JsonText(a, "version") });
-                    }
-                }
-                catch { /* a profile without a readable list shows no extensions */ }
-                continue;
-            }
-            var root = Path.Combine(dir, "Extensions");
+            var root = Path.Combine(Privacy.ProfileDir(p), "Extensions");
             if (!Directory.Exists(root)) continue;
             // Each extension is Extensions\<id>\<version>; during an update two versions can sit side
             // by side, and the one written last is the one in use.

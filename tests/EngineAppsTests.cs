@@ -28,7 +28,7 @@ public class EngineAppsTests
     [Fact]
     public async Task UpdatesListReadsWingetsTableByItsColumns()
     {
-        var path = Environment.GetEnvironmentVariable("PATH");
+        var (path, given) = (Environment.GetEnvironmentVariable("PATH"), Environment.GetEnvironmentVariable("WINGET_ROWS"));
         var missing = await new Engine().Run("updates-list");
         Assert.False(missing.GetProperty("ok").GetBoolean());
         Assert.Contains("not installed", missing.GetProperty("error").GetString());
@@ -36,14 +36,22 @@ public class EngineAppsTests
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs") + Path.PathSeparator + path);
-        Environment.SetEnvironmentVariable("WINGET_ROWS", "7-Zip 23.01 (x64)\t7zip.7zip\t23.01\t24.08\nA program whose name is far too long\tAcme.Long\t1.0\t2.0.1");
-        try
+        async Task<IEnumerable<string>> Found(string rows)
         {
+            Environment.SetEnvironmentVariable("WINGET_ROWS", rows);
             var found = await new Engine().Run("updates-list");
             Assert.True(found.GetProperty("ok").GetBoolean());
-            Assert.Equal(new[] { "7-Zip 23.01 (x64)|7zip.7zip|23.01|24.08", "A program whose name i…|Acme.Long|1.0|2.0.1" },
-                found.GetProperty("rows").EnumerateArray().Select(r => string.Join("|", r.EnumerateArray())));
+            return found.GetProperty("rows").EnumerateArray().Select(r => string.Join("|", r.EnumerateArray()));
         }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        try
+        {
+            // A Chinese letter takes two cells on screen, where winget pads its columns.
+            Assert.Equal(new[] { "7-Zip 23.01 (x64)|7zip.7zip|23.01|24.08", "A program whose name i…|Acme.Long|1.0|2.0.1", "谷歌浏览器|Google.Chrome|130.0|131.0" },
+                await Found("7-Zip 23.01 (x64)\t7zip.7zip\t23.01\t24.08\nA program whose name is far too long\tAcme.Long\t1.0\t2.0.1\n谷歌浏览器\tGoogle.Chrome\t130.0\t131.0"));
+            // With short columns the closing "1 upgrades available." reaches past the new version's
+            // start, but has no space before the id column.
+            Assert.Equal(new[] { "A|A.B|1.0|2.0" }, await Found("A\tA.B\t1.0\t2.0"));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Environment.SetEnvironmentVariable("WINGET_ROWS", given); }
     }
 }

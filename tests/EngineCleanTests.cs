@@ -20,6 +20,11 @@ public class EngineCleanTests
         Put(Path.Combine(area, "old.tmp"), new string('x', 1000), 2);
         Put(Path.Combine(area, "setup", "old.log"), new string('x', 500), 3);
         Put(Path.Combine(area, "new.tmp"), new string('x', 300));
+        // Unpacked a moment ago from an old file: written two days back, created now, so it stays. On
+        // Linux .NET cannot set a creation time and moves the write time instead, so here this is
+        // only a new file; on Windows it is the unpacked file itself.
+        Put(Path.Combine(area, "unpacked.tmp"), new string('x', 200), 2);
+        File.SetCreationTime(Path.Combine(area, "unpacked.tmp"), DateTime.Now);
         Put(Path.Combine(outside, "keep.doc"), new string('x', 700), 5);
         // A link out of the area must not be followed.
         Directory.CreateSymbolicLink(Path.Combine(area, "link"), outside);
@@ -30,7 +35,7 @@ public class EngineCleanTests
             var r = (await new Engine().Run("clean-run", "usertemp")).EnumerateArray().Single();
             Assert.Equal(("usertemp", 1500.0, 0, "done"), (r.GetProperty("id").GetString(), r.GetProperty("freed").GetDouble(), r.GetProperty("skipped").GetInt32(), r.GetProperty("status").GetString()));
             Assert.False(File.Exists(Path.Combine(area, "old.tmp")) || Directory.Exists(Path.Combine(area, "setup")));
-            Assert.True(File.Exists(Path.Combine(area, "new.tmp")) && File.Exists(Path.Combine(outside, "keep.doc")));
+            Assert.True(File.Exists(Path.Combine(area, "new.tmp")) && File.Exists(Path.Combine(area, "unpacked.tmp")) && File.Exists(Path.Combine(outside, "keep.doc")));
 
             // An unknown id is passed over, and an area with nothing old left answers "nothing".
             r = (await new Engine().Run("clean-run", "nosuch,usertemp")).EnumerateArray().Single();
@@ -64,15 +69,13 @@ public class EngineCleanTests
         var ext = Path.Combine(chrome, "Extensions", "ddkjiahejlhfcafbddmgiahcphecmpfh", "1.2_0");
         Put(Path.Combine(ext, "manifest.json"), "{\"name\":\"__MSG_extName__\",\"version\":\"1.2\",\"default_locale\":\"en\"}");
         Put(Path.Combine(ext, "_locales", "en", "messages.json"), "{\"extname\":{\"message\":\"uBlock Origin Lite\"}}");
+        // A blocker installed only in Firefox is not in the table: its one caller offers Chrome and Edge rows only.
         var firefox = Path.Combine(home, "roaming", @"Mozilla\Firefox\Profiles", "a1.default-release");
         Put(Path.Combine(firefox, "cookies.sqlite"), "");
-        File.WriteAllText(Path.Combine(firefox, "extensions.json"), "{\"addons\":[" +
-            "{\"id\":\"screenshots@mozilla.org\",\"type\":\"extension\",\"location\":\"app-builtin\",\"version\":\"1\",\"defaultLocale\":{\"name\":\"Screenshots\"}}," +
-            "{\"id\":\"jid1@eff.org\",\"type\":\"extension\",\"location\":\"app-profile\",\"version\":\"2025.1\",\"defaultLocale\":{\"name\":\"Privacy Badger\"}}]}");
+        File.WriteAllText(Path.Combine(firefox, "extensions.json"), "{\"addons\":[{\"id\":\"jid1@eff.org\",\"type\":\"extension\",\"location\":\"app-profile\",\"version\":\"2025.1\",\"defaultLocale\":{\"name\":\"Privacy Badger\"}}]}");
 
         var t = await new Engine().Table("extensions", "Browser extensions");
-        Assert.Equal(new[] { "Chrome|Default|uBlock Origin Lite|1.2", "Firefox|a1.default-release|Privacy Badger|2025.1" },
-            t.Rows.Select(r => string.Join("|", r)).OrderBy(s => s));
+        Assert.Equal(new[] { "Chrome|Default|uBlock Origin Lite|1.2" }, t.Rows.Select(r => string.Join("|", r)));
     }
 
     [Fact]
