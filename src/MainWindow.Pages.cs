@@ -168,12 +168,17 @@ public partial class MainWindow
         return (code == 0, code == 0 ? "Finished." : $"Ended with code {code}. The Repair tools page shows why.");
     }
 
-    /// <summary>Creates a restore point before a clean-up; a failure is reported but does not stop what follows.</summary>
+    /// <summary>
+    /// Creates a restore point before a clean-up or a repair. A failure is shown, as the status bar is
+    /// overwritten at once by the next step, but does not stop what follows.
+    /// </summary>
     async Task RestorePoint()
     {
         var r = await eng.Run("restore");
         string message = r.GetProperty("message").ToString();
+        bool ok = r.GetProperty("ok").GetBoolean();
         statusText.Text = message;
-        Log.Write((r.GetProperty("ok").GetBoolean() ? "Restore point: " : "No restore point: ") + message);
+        Log.Write((ok ? "Restore point: " : "No restore point: ") + message);
+        if (!ok) Dialog.Info(this, "No restore point was made", "Windows did not make a restore point, so what follows cannot be undone with System Restore. CareDesk will carry on when you press OK.", [message]);
     }
 }

@@ -38,6 +38,32 @@ public class LocalDataTests
         Assert.Equal(11, Licence.TrialDaysLeft);
     }
 
+    // The window, the weekly check and the tray are separate processes over one settings file: a
+    // save that meets another's lock waits for it, and one that still meets it fails, and neither
+    // loses what was saved before.
+    [Fact]
+    public async Task ASaveThatMeetsALockKeepsEveryEarlierSetting()
+    {
+        Setup.NewHome();
+        Store.Set("textSize", "1.25");
+        var file = Path.Combine(Store.Folder, "settings.json");
+        Task saving;
+        using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            saving = Task.Run(() => Store.Set("scheme", "Forest"));
+            await Task.Delay(300);
+        }
+        await saving;
+        Assert.Equal(("1.25", "Forest"), (Store.Get("textSize"), Store.Get("scheme")));
+
+        using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Throws<IOException>(() => Store.Set("scheme", "Ocean"));
+            Assert.Equal("none", Store.Get("textSize", "none"));
+        }
+        Assert.Equal(("1.25", "Forest"), (Store.Get("textSize"), Store.Get("scheme")));
+    }
+
     [Fact]
     public void UpdateRulesSortSecurityAutomaticAndIgnoredIds()
     {
