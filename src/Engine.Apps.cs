@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Security;
 using System.Security.Principal;
@@ -228,14 +229,16 @@ public partial class Engine
         }
         // The header's words are localised, so only their positions are used: each column starts
         // where a header word starts. winget always leaves a space before a later column in each row,
-        // so a header word with a space in it (Korean "장치 ID") is told apart by the rows, whose
-        // cells run on beneath it. Only lines as long as the first row count here: every row ends in
-        // the source column. Long names are cut short by winget with "…" and stay in their column.
-        string header = Cells(lines[dashes - 1]);
+        // so a word after a single space may instead be the second half of a header with a space in
+        // it (Korean "장치 ID", "사용 가능"), and is told apart by the rows, whose cells run on beneath
+        // it. Only lines as long as the first row count here: every row ends in the source column.
+        // Long names are cut short by winget with "…" and stay in their column.
+        var header = Cells(lines[dashes - 1]);
         var body = lines.Skip(dashes + 1).Select(Cells).ToList();
-        bool Gap(string l, int at) => l.Length < at || l[at - 1] == ' ';
-        var full = body.TakeWhile(l => l.Length >= body[0].Length).ToList();
-        var starts = Enumerable.Range(0, header.Length).Where(i => header[i] != ' ' && (i == 0 || header[i - 1] == ' ' && full.All(l => Gap(l, i)))).ToList();
+        bool Gap(List<string> l, int at) => l.Count < at || l[at - 1] == " ";
+        var full = body.TakeWhile(l => l.Count >= body[0].Count).ToList();
+        var starts = Enumerable.Range(0, header.Count).Where(i => header[i] != " " && (i == 0 || header[i - 1] == " "
+            && (i > 1 && header[i - 2] == " " || full.All(l => Gap(l, i))))).ToList();
         if (starts.Count < 4) return new { ok = false, rows, error = "winget answered in a layout CareDesk does not know." };
         foreach (var line in body)
         {
@@ -243,18 +246,44 @@ public partial class Engine
             // version (a blank line) or without a space before each later column, such as the
             // closing "2 upgrades available." in any language. Notes about other packages, and a
             // second table of those winget only updates when asked for by name, come after it.
-            if (line.Length <= starts[3] || !starts.Skip(1).All(s => Gap(line, s))) break;
-            var cells = Enumerable.Range(0, 4).Select(c => line[starts[c]..Math.Min(line.Length, c + 1 < starts.Count ? starts[c + 1] : line.Length)].Replace("\0", "").Trim()).ToArray();
+            if (line.Count <= starts[3] || !starts.Skip(1).All(s => Gap(line, s))) break;
+            var cells = Enumerable.Range(0, 4).Select(c => string.Concat(line.Take(c + 1 < starts.Count ? starts[c + 1] : line.Count).Skip(starts[c])).Trim()).ToArray();
             if (cells[1] != "") rows.Add(cells);
         }
         return new { ok = true, rows, error = "" };
     }
 
-    // A line of winget's output as it lies on screen, where winget pads its columns: a Chinese,
-    // Japanese or Korean letter (East Asian wide or full-width) takes two cells, so a "\0" follows
-    // each one for its second cell.
-    static string Cells(string line) => string.Concat(line.Select(c => c is >= '\u1100' and <= '\u115F' or >= '\u2E80' and <= '\uA4CF'
-        or >= '\uAC00' and <= '\uD7A3' or >= '\uF900' and <= '\uFAFF' or >= '\uFE30' and <= '\uFE4F' or >= '\uFF00' and <= '\uFF60' or >= '\uFFE0' and <= '\uFFE6' ? c + "\0" : c.ToString()));
+    // Where winget pads its columns, it counts a letter with any accents on it as one cell on screen
+    // and a Chinese, Japanese or Korean letter or an emoji as two: the letters Unicode 14 calls East
+    // Asian wide or full-width, in these ranges.
+    static readonly (int From, int To)[] Wide =
+    {
+        (0x1100, 0x115F), (0x231A, 0x231B), (0x2329, 0x232A), (0x23E9, 0x23EC), (0x23F0, 0x23F0), (0x23F3, 0x23F3), (0x25FD, 0x25FE),
+        (0x2614, 0x2615), (0x2648, 0x2653), (0x267F, 0x267F), (0x2693, 0x2693), (0x26A1, 0x26A1), (0x26AA, 0x26AB), (0x26BD, 0x26BE),
+        (0x26C4, 0x26C5), (0x26CE, 0x26CE), (0x26D4, 0x26D4), (0x26EA, 0x26EA), (0x26F2, 0x26F3), (0x26F5, 0x26F5), (0x26FA, 0x26FA),
+        (0x26FD, 0x26FD), (0x2705, 0x2705), (0x270A, 0x270B), (0x2728, 0x2728), (0x274C, 0x274C), (0x274E, 0x274E), (0x2753, 0x2755),
+        (0x2757, 0x2757), (0x2795, 0x2797), (0x27B0, 0x27B0), (0x27BF, 0x27BF), (0x2B1B, 0x2B1C), (0x2B50, 0x2B50), (0x2B55, 0x2B55),
+        (0x2E80, 0x303E), (0x3041, 0x3247), (0x3250, 0x4DBF), (0x4E00, 0xA4C6), (0xA960, 0xA97C), (0xAC00, 0xD7A3), (0xF900, 0xFAD9),
+        (0xFE10, 0xFE19), (0xFE30, 0xFE6B), (0xFF01, 0xFF60), (0xFFE0, 0xFFE6), (0x16FE0, 0x1B2FB), (0x1F004, 0x1F004), (0x1F0CF, 0x1F0CF),
+        (0x1F18E, 0x1F18E), (0x1F191, 0x1F19A), (0x1F200, 0x1F320), (0x1F32D, 0x1F335), (0x1F337, 0x1F37C), (0x1F37E, 0x1F393), (0x1F3A0, 0x1F3CA),
+        (0x1F3CF, 0x1F3D3), (0x1F3E0, 0x1F3F0), (0x1F3F4, 0x1F3F4), (0x1F3F8, 0x1F43E), (0x1F440, 0x1F440), (0x1F442, 0x1F4FC), (0x1F4FF, 0x1F53D),
+        (0x1F54B, 0x1F54E), (0x1F550, 0x1F567), (0x1F57A, 0x1F57A), (0x1F595, 0x1F596), (0x1F5A4, 0x1F5A4), (0x1F5FB, 0x1F64F), (0x1F680, 0x1F6C5),
+        (0x1F6CC, 0x1F6CC), (0x1F6D0, 0x1F6D2), (0x1F6D5, 0x1F6DF), (0x1F6EB, 0x1F6EC), (0x1F6F4, 0x1F6FC), (0x1F7E0, 0x1F7F0), (0x1F90C, 0x1F93A),
+        (0x1F93C, 0x1F945), (0x1F947, 0x1F9FF), (0x1FA70, 0x1FAFF), (0x20000, 0x3FFFD),
+    };
+
+    // A line of winget's output as the cells it takes on screen, each holding the letter that starts
+    // there; the second cell of a wide letter holds "".
+    static List<string> Cells(string line)
+    {
+        var cells = new List<string>();
+        for (var e = StringInfo.GetTextElementEnumerator(line); e.MoveNext();)
+        {
+            cells.Add(e.GetTextElement());
+            if (Rune.TryGetRuneAt(e.GetTextElement(), 0, out var r) && Wide.Any(w => r.Value >= w.From && r.Value <= w.To)) cells.Add("");
+        }
+        return cells;
+    }
 
     // Runs Windows' schtasks.exe with each value as its own argument.
     static (int Code, string Output) Schtasks(params string[] args)
