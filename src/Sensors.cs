@@ -57,7 +57,7 @@ public static class Sensors
         });
         Try(() =>
         {
-            // Asked with no list, Windows answers how many adapters there are; asked again, it fills
+            // Asked with no list, Windows answers how long the list must be; asked again, it fills
             // the list and opens each adapter for this process, which closes it again.
             var found = new AdapterList();
             if (D3DKMTEnumAdapters2(ref found) != 0) return;
