@@ -51,7 +51,7 @@ public class LocalDataTests
         using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             saving = Task.Run(() => Store.Set("scheme", "Forest"));
-            await Task.Delay(300);
+            Thread.Sleep(300);
         }
         await saving;
         Assert.Equal(("1.25", "Forest"), (Store.Get("textSize"), Store.Get("scheme")));
