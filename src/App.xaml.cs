@@ -55,8 +55,9 @@ public partial class App : Application
             return;
         }
         // Screenshot, live-test and --noelevate runs stay in this process; only a started elevated
-        // copy ends this one.
-        if (!Engine.IsAdmin && !args.Contains("--noelevate") && shot == null && liveTest == null && RelaunchElevated())
+        // copy ends this one, and it is handed --run-health when this one was asked for it.
+        if (!Engine.IsAdmin && !args.Contains("--noelevate") && shot == null && liveTest == null
+            && RelaunchElevated(args.Contains("--run-health") ? "--run-health" : ""))
         {
             Shutdown();
             return;
@@ -66,11 +67,11 @@ public partial class App : Application
         w.Show();
     }
 
-    public static bool RelaunchElevated()
+    public static bool RelaunchElevated(string arguments = "")
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ExePath)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ExePath, arguments)
             {
                 UseShellExecute = true, Verb = "runas"
             });
