@@ -191,7 +191,11 @@ public static class Background
             else if (manual)
                 icon.ShowBalloonTip(8000, "CareDesk", "Nothing new to report.", ToolTipIcon.Info);
         }
-        catch { }
+        catch (Exception e)
+        {
+            Log.Write("Quick check failed: " + e.Message);
+            if (manual) icon.ShowBalloonTip(8000, "CareDesk", "The check could not run: " + e.Message, ToolTipIcon.Warning);
+        }
     }
 
     private static NotifyIcon MakeIcon(string tip)

@@ -72,7 +72,11 @@ public partial class MainWindow
     {
       // A new folder may already have been asked for. Its own measurement owns the display now, so the
       // list is only cleared when this is still the latest measurement.
-      if (spaceCts.Token == ct) { spaceList.Children.Clear(); spaceList.Children.Add(Empty("Measuring was cancelled.")); spaceStatus.Text = ""; }
+      if (spaceCts.Token == ct)
+      {
+        spaceList.Children.Clear(); spaceList.Children.Add(Empty("Measuring was cancelled.")); spaceStatus.Text = "";
+        spaceUp.IsEnabled = !string.IsNullOrEmpty(Path.GetDirectoryName(path.TrimEnd('\\')));
+      }
       return;
     }
 

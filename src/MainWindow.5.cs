@@ -10,7 +10,7 @@ public partial class MainWindow : Window
         toolboxStatus.Text = "";
         // The whole test is capped at 75 s, and the Cancel button on the loading panel cancels the
         // same token. Either one ends up as result.Error, not as an exception.
-        var cts = new CancellationTokenSource(TimeSpan.FromSeconds(75));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(75));
         var loading = Ui.Loading("Starting the speed test...", cts.Cancel);
         toolboxHost.Children.Clear();
         toolboxHost.Children.Add(loading);

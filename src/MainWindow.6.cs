@@ -204,9 +204,9 @@ public partial class MainWindow : Window
         foreach (var (browser, url) in stores)
         {
             if (ext == null || !installed.Contains(browser)) continue;
-            // Extensions are matched on the third column only, with duplicates dropped, so every
-            // browser row here lists the same names.
-            var found = ext.Rows.Where(r => blockers.IsMatch(r[2])).Select(r => r[2]).Distinct().ToList();
+            // Only this browser's extensions (first column) are matched on their name (third
+            // column), with duplicates from several profiles dropped.
+            var found = ext.Rows.Where(r => r[0] == browser && blockers.IsMatch(r[2])).Select(r => r[2]).Distinct().ToList();
             if (found.Count > 0)
             {
                 privHost.Children.Add(InfoRow(browser, "Tracker blocker installed: " + string.Join(", ", found) + ".", Ui.Pill("Installed", "Green")));

@@ -425,6 +425,7 @@ public partial class MainWindow : Window
                 }
             }
             catch { }
+            finally { p.Dispose(); }
         }
 
         // The request is the mode index and the executable path joined by "|", for example
@@ -439,7 +440,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                Process.Start(new ProcessStartInfo(App.ExePath, "--tray") { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(App.ExePath, "--tray") { UseShellExecute = false })?.Dispose();
             }
             catch { }
         }
