@@ -12,8 +12,8 @@ using System.Windows.Media.Imaging;
 
 namespace CareDesk;
 
-// Settings extras (theme chooser, licence, updates), the trial banner, the locked page and the
-// update check.
+// Settings extras (theme chooser, licence, updates), the trial banner, the locked page, the
+// update check, and the pictures and self-test of a --shot or --live-test run.
 public partial class MainWindow
 {
     private void AddSettingsExtras(StackPanel body)
@@ -269,5 +269,28 @@ public partial class MainWindow
         // File.Create replaces any existing file with the same name in that folder.
         using var fs = File.Create(Path.Combine(dir, name + ".png"));
         enc.Save(fs);
+    }
+
+    async Task GrabShot(string name)
+    {
+        await Task.Delay(900);
+        var content = (FrameworkElement)Content;
+        // At 96 DPI one pixel equals one device-independent unit. The fractional part of the size
+        // is cut off.
+        var bmp = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight,
+                                         96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        bmp.Render(content);
+        var enc = new PngBitmapEncoder();
+        enc.Frames.Add(BitmapFrame.Create(bmp));
+        using var f = File.Create(Path.Combine(shotDir, name + ".png"));
+        enc.Save(f);
+    }
+
+    async Task Prove(string name, Func<Task> f)
+    {
+        // Failures are logged rather than rethrown, so one failing self-test does not stop the
+        // rest.
+        try { await Work("Self-test: " + name, f); log.AppendLine("ok   " + name); }
+        catch (Exception e) { log.AppendLine("FAIL " + name + ": " + e.Message); }
     }
 }

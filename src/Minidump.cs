@@ -3,67 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 
 namespace CareDesk;
-
-public partial class MainWindow : Window
-{
-    async Task GrabShot(string name)
-    {
-        await Task.Delay(900);
-        var content = (FrameworkElement)Content;
-        // At 96 DPI one pixel equals one device-independent unit. The fractional part of the size
-        // is cut off.
-        var bmp = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight,
-                                         96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-        bmp.Render(content);
-        var enc = new PngBitmapEncoder();
-        enc.Frames.Add(BitmapFrame.Create(bmp));
-        using var f = File.Create(Path.Combine(shotDir, name + ".png"));
-        enc.Save(f);
-    }
-
-    async Task Prove(string name, Func<Task> f)
-    {
-        // Failures are logged rather than rethrown, so one failing self-test does not stop the
-        // rest.
-        try { await Work("Self-test: " + name, f); log.AppendLine("ok   " + name); }
-        catch (Exception e) { log.AppendLine("FAIL " + name + ": " + e.Message); }
-    }
-
-    async Task CheckUpdates()
-    {
-        updateBtn.IsEnabled = false;
-        updateStatus.Text = "";
-        updateList.Children.Clear();
-        updateList.Children.Add(Ui.Loading("Asking the package catalogue for newer versions...", null));
-        var r = await eng.Run("updates-list", null);
-        // Cleared before the result is checked, so a failed check leaves no stale updates behind.
-        updateFound.Clear();
-        if (!r.GetProperty("ok").GetBoolean())
-        {
-            updateList.Children.Clear();
-            updateRows.Clear();
-            updateList.Children.Add(Empty(r.GetProperty("error").ToString()));
-            return;
-        }
-        foreach (var row in r.GetProperty("rows").EnumerateArray())
-        {
-            var cells = row.EnumerateArray().Select(x => x.ToString()).ToArray();
-            // Rows with fewer than 4 cells are dropped. Later code reads cell 1 to decide whether
-            // an update is a security update.
-            if (cells.Length >= 4) updateFound.Add(cells);
-        }
-        RenderUpdates();
-        Log.Write($"App updates check: {updateFound.Count} available, {updateFound.Count(v => UpdateRules.IsSecurity(v[1]))} of them security updates");
-    }
-}
 
 /// <summary>
 /// Reads the .dmp files Windows writes when the operating system itself stops.
@@ -174,70 +116,5 @@ public static class Minidump
         }
         catch (Exception ex) { ci.Error = ex.Message; }
         return ci;
-    }
-}
-
-/// <summary>
-/// A small wrapper over winsqlite3.dll.
-/// </summary>
-
-internal sealed class Sqlite : IDisposable
-{
-    const string D = "winsqlite3.dll";
-    IntPtr db;
-
-    [DllImport(D)] static extern int sqlite3_open_v2(byte[] file, out IntPtr db, int flags, IntPtr vfs);
-    [DllImport(D)] static extern int sqlite3_close_v2(IntPtr db);
-    [DllImport(D)] static extern int sqlite3_prepare_v2(IntPtr db, byte[] sql, int bytes, out IntPtr stmt, IntPtr tail);
-    [DllImport(D)] static extern int sqlite3_step(IntPtr stmt);
-    [DllImport(D)] static extern int sqlite3_finalize(IntPtr stmt);
-    [DllImport(D)] static extern IntPtr sqlite3_column_text(IntPtr stmt, int col);
-    [DllImport(D)] static extern long sqlite3_column_int64(IntPtr stmt, int col);
-    [DllImport(D)] static extern IntPtr sqlite3_errmsg(IntPtr db);
-    [DllImport(D)] static extern int sqlite3_busy_timeout(IntPtr db, int ms);
-
-    static byte[] Z(string s) => System.Text.Encoding.UTF8.GetBytes(s + "\0");
-    string Msg() => db != IntPtr.Zero ? Marshal.PtrToStringUTF8(sqlite3_errmsg(db)) ?? "" : "the file could not be opened";
-
-    public Sqlite(string file, bool write, bool create = false)
-    {
-        // Open flags are SQLite's: 1 for read-only, 2 for read-write, 6 for read-write plus
-        // create.
-        int ok = sqlite3_open_v2(Z(file), out db, write ? (create ? 6 : 2) : 1, IntPtr.Zero);
-        // The handle is closed even when opening fails, since SQLite can return one on error. The
-        // message is read first, while the handle is still valid.
-        if (ok != 0) { var m = Msg(); Dispose(); throw new IOException(m); }
-        sqlite3_busy_timeout(db, 1500);
-    }
-
-    /// <summary>
-    /// Runs a query, handing each row out by column index.
-    ///
-    /// Copies are taken before the next step, because the pointers from
-    /// sqlite3_column_text only stay valid until then.
-    /// </summary>
-    public void Query(string sql, Action<Func<int, string>, Func<int, long>> row)
-    {
-        int r = sqlite3_prepare_v2(db, Z(sql), -1, out var st, IntPtr.Zero);
-        if (r != 0) throw new IOException(Msg());
-        try
-        {
-            // 100 means another row is ready. A null callback, as from Exec, just steps the query
-            // through.
-            while ((r = sqlite3_step(st)) == 100)
-                row?.Invoke(i => Marshal.PtrToStringUTF8(sqlite3_column_text(st, i)) ?? "",
-                            i =>sqlite3_column_int64(st, i));
-            // Anything other than 101 (done) after stepping is an error. The statement is
-            // finalized either way.
-            if (r != 101) throw new IOException(Msg());
-        }
-        finally { sqlite3_finalize(st); }
-    }
-
-    public void Exec(string sql) => Query(sql, null);
-
-    public void Dispose()
-    {
-        if (db != IntPtr.Zero) { sqlite3_close_v2(db); db = IntPtr.Zero; }
     }
 }

@@ -179,6 +179,33 @@ namespace CareDesk
             return page;
         }
 
+        async Task CheckUpdates()
+        {
+            updateBtn.IsEnabled = false;
+            updateStatus.Text = "";
+            updateList.Children.Clear();
+            updateList.Children.Add(Ui.Loading("Asking the package catalogue for newer versions...", null));
+            var r = await eng.Run("updates-list", null);
+            // Cleared before the result is checked, so a failed check leaves no stale updates behind.
+            updateFound.Clear();
+            if (!r.GetProperty("ok").GetBoolean())
+            {
+                updateList.Children.Clear();
+                updateRows.Clear();
+                updateList.Children.Add(Empty(r.GetProperty("error").ToString()));
+                return;
+            }
+            foreach (var row in r.GetProperty("rows").EnumerateArray())
+            {
+                var cells = row.EnumerateArray().Select(x => x.ToString()).ToArray();
+                // Rows with fewer than 4 cells are dropped. Later code reads cell 1 to decide whether
+                // an update is a security update.
+                if (cells.Length >= 4) updateFound.Add(cells);
+            }
+            RenderUpdates();
+            Log.Write($"App updates check: {updateFound.Count} available, {updateFound.Count(v => UpdateRules.IsSecurity(v[1]))} of them security updates");
+        }
+
         private void RenderUpdates()
         {
             // Rows, list and button are rebuilt from updateFound on each call, so the ignore
