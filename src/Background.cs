@@ -35,11 +35,11 @@ public static class Background
             try
             {
                 var r = await eng.Run("clean-run", "usertemp,wintemp,wer,thumbs");
-                double mb = 0;
+                double freed = 0;
                 // Each result carries a "freed" amount that is summed for the message, e.g. 120.5
                 // and 30 give 150.5.
-                foreach (var x in r.EnumerateArray()) mb += x.GetProperty("freed").GetDouble();
-                cleaned = Engine.SizeText(mb);
+                foreach (var x in r.EnumerateArray()) freed += x.GetProperty("freed").GetDouble();
+                cleaned = Engine.SizeText(freed);
                 Store.Set("lastClean", DateTime.Now.ToString("o"));
                 Store.Set("lastCleanFreed", cleaned);
                 Log.Write("Weekly quick clean freed " + cleaned);

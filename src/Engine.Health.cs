@@ -18,7 +18,7 @@ public partial class Engine
     const string LastMonth = "TimeCreated[timediff(@SystemTime) <= 2592000000]";
     const string BlueScreen = "Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting' or @Name='BugCheck'] and EventID=1001";
     const string PowerLoss = "Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41";
-    const double Gb = 1073741824;
+    internal const double Gb = 1073741824;
 
     static List<HealthItem> Checks(string group)
     {

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
                 // Cards are sorted by Rank, which puts "bad" first, then "warn", "info" and "ack",
                 // with everything else, including "ok", last. The finishing message relies on this
                 // order.
-                foreach (var it in items.OrderBy(i => Rank(Eff(i))))
+                foreach (var it in items.OrderBy(i => Rank(Effective(i))))
                 {
                     var card = HealthCard(it);
                     healthBody.Children.Add(card);
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // the total number of items.
         foreach (var status in new[] { "bad", "warn", "ok", "info" })
         {
-            int count = all.Count(i => Eff(i) == status);
+            int count = all.Count(i => Effective(i) == status);
             var (icon, _, color) = Look(status);
             // This cast assumes the colour resource is a SolidColorBrush, and it throws otherwise.
             var c = ((SolidColorBrush)Ui.R(color)).Color;
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 
     FrameworkElement HealthCard(HealthItem it)
     {
-        var (icon, label, color) = Look(Eff(it));
+        var (icon, label, color) = Look(Effective(it));
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });

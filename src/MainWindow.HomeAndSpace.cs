@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         var steps = new List<(StepRow row, Func<Task<(bool ok, string text)>> act)>();
         // Free space is measured before any step runs. This gives the before/after summary its
         // baseline.
-        double disk0 = Vitals.Disk().Free;
+        double freeBefore = Vitals.Disk().Free;
 
         if (restore) steps.Add((new StepRow("Create a restore point"), async () =>
         {
@@ -299,15 +299,10 @@ public partial class MainWindow : Window
         }));
         if (level == 2)
         {
-            foreach (var t in new[] { ComponentStep, DismStep, SfcStep })
-            {
-                // Each lambda gets its own step, so the three repair rows run their own arguments
-                // and not the last step's.
-                var step = t;
+            foreach (var step in new[] { ComponentStep, DismStep, SfcStep })
                 steps.Add((new StepRow(step.Title), () => RunPrivileged(step)));
-            }
         }
-        await RunSteps(name, level == 2, steps, disk0);
+        await RunSteps(name, level == 2, steps, freeBefore);
     }
 
     async Task RunSteps(string name, bool repairNote, List<(StepRow row, Func<Task<(bool ok, string text)>> act)> steps, double before)
@@ -374,7 +369,7 @@ public partial class MainWindow : Window
             // `before` is taken ahead of every step, restore point included. Other activity on the
             // drive can make this difference zero or negative.
             double freed = after - before;
-            ((TextBlock)((StackPanel)card.Child).Children[0]).Text = name + " finished";
+            ((TextBlock)panel.Children[0]).Text = name + " finished";
             // 1048576 bytes is 1 MiB. Smaller changes are reported as no measurable change.
             summary.Text = $"Free space before: {Engine.SizeText(before)}.  Free space now: {Engine.SizeText(after)}.  " +
                 (freed > 1048576 ? $"Recovered {Engine.SizeText(freed)}." : "No measurable change in free space.") +

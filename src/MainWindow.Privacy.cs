@@ -142,10 +142,9 @@ public partial class MainWindow : Window
             // advice.
             if (s.InUse && BrowserHidden(state, s.P.Browser))
             {
-                string name = s.P.Browser;
                 privHost.Children.Add(InfoRow(browser,
-                    name + " has no window open, but it is still running out of sight in the background, and that keeps its cookie file locked.",
-                    RightSide(Ui.Pill("Running hidden", "Amber"), Small("Close it for me", () => _ = CloseHidden(name)))));
+                    s.P.Browser + " has no window open, but it is still running out of sight in the background, and that keeps its cookie file locked.",
+                    RightSide(Ui.Pill("Running hidden", "Amber"), Small("Close it for me", () => _ = CloseHidden(s.P.Browser)))));
             }
             else if (s.InUse)
             {

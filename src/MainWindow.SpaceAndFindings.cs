@@ -82,14 +82,14 @@ public partial class MainWindow
 
     // Sorting largest first makes rows[0] the bar scale and lets Take(40) keep the biggest items.
     var rows = bag.OrderByDescending(r => r.bytes).ToList();
-    long total2 = rows.Sum(r => r.bytes);
+    long totalBytes = rows.Sum(r => r.bytes);
     // The largest item scales the bars.
     long scale = rows.Count > 0 ? Math.Max(1, rows[0].bytes) : 1;
     spaceList.Children.Clear();
     // The Up button is only enabled when the trimmed path has a parent, so a drive root such as
     // C:\ leaves it off.
     spaceUp.IsEnabled = !string.IsNullOrEmpty(Path.GetDirectoryName(path.TrimEnd('\\')));
-    spaceStatus.Text = Engine.SizeText(total2) + $" in {rows.Count(r => r.isDir)} folder(s). Files kept only in the cloud (OneDrive) are counted at their full size even though they are not on this drive. Folders Windows will not let CareDesk read show as smaller than they are.";
+    spaceStatus.Text = Engine.SizeText(totalBytes) + $" in {rows.Count(r => r.isDir)} folder(s). Files kept only in the cloud (OneDrive) are counted at their full size even though they are not on this drive. Folders Windows will not let CareDesk read show as smaller than they are.";
 
     // An empty result leaves the Up button set, so the user can still go back.
     if (rows.Count == 0) { spaceList.Children.Add(Empty("This folder is empty, or Windows would not let CareDesk read it.")); return; }
@@ -127,16 +127,14 @@ public partial class MainWindow
       Grid.SetColumn(size, 2); grid.Children.Add(size);
       // The share is of the total measured here and can differ from frac. Two equal 5 GB folders
       // both have a full bar but show 50% each.
-      var share = new TextBlock { Text = total2 > 0 ? (100.0 * r.bytes / total2).ToString("0") + "%" : "", FontSize = 12, Foreground = Ui.R("Muted"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
+      var share = new TextBlock { Text = totalBytes > 0 ? (100.0 * r.bytes / totalBytes).ToString("0") + "%" : "", FontSize = 12, Foreground = Ui.R("Muted"), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
       Grid.SetColumn(share, 3); grid.Children.Add(share);
 
       var card = Ui.Card(grid, 13); card.Margin = new Thickness(0, 0, 0, 6);
       if (r.isDir)
       {
         card.Cursor = Cursors.Hand; card.ToolTip = $"Click to look inside {r.name}";
-        // The path is copied into a local so that each card's click handler keeps its own folder.
-        string target = r.full;
-        card.MouseLeftButtonUp += (_, _) => Safe(() => Work($"Measuring {target} ...", () => Measure(target)));
+        card.MouseLeftButtonUp += (_, _) => Safe(() => Work($"Measuring {r.full} ...", () => Measure(r.full)));
       }
       spaceList.Children.Add(card);
     }
@@ -164,14 +162,14 @@ public partial class MainWindow
   /// Only bad and warn items can become "ack". Ok and info stay as they are even when an ack is
   /// stored for them.
   /// </summary>
-  static string Eff(HealthItem it) => it.Status is "bad" or "warn" && IsAcked(it) ? "ack" : it.Status;
+  static string Effective(HealthItem it) => it.Status is "bad" or "warn" && IsAcked(it) ? "ack" : it.Status;
 
   /// <summary>Recomputes the score from whatever is currently on screen, leaving out problems the user has dealt with.</summary>
   void Rescore(bool record)
   {
     if (lastHealth is null) return;
-    int bad = lastHealth.Count(i => Eff(i) == "bad");   // acknowledged ones are no longer a problem
-    int warn = lastHealth.Count(i => Eff(i) == "warn");
+    int bad = lastHealth.Count(i => Effective(i) == "bad");   // acknowledged ones are no longer a problem
+    int warn = lastHealth.Count(i => Effective(i) == "warn");
     // Each problem costs 12 points and each warning 4, clamped to 5..100. For example, 2 bad and 3
     // warn gives 100 - 24 - 12 = 64, and 9 bad gives 5 rather than a negative score.
     int score = Math.Clamp(100 - 12 * bad - 4 * warn, 5, 100);
@@ -187,7 +185,7 @@ public partial class MainWindow
     if (record)
     {
       // Free bytes are divided by 2^30, so the value is in GiB.
-      History.Add(score, bad, warn, Vitals.Disk().Free / 1_073_741_824.0);
+      History.Add(score, bad, warn, Vitals.Disk().Free / Engine.Gb);
       Log.Write($"Health check: {bad} problem(s), {warn} to check, score {score}");
     }
 
@@ -204,7 +202,7 @@ public partial class MainWindow
     foreach (var g in Engine.Groups)
     {
       healthBody.Children.Add(Section(Engine.GroupTitles[g]));
-      foreach (var it in lastHealth.Where(i => i.Group == g).OrderBy(i => Rank(Eff(i))))
+      foreach (var it in lastHealth.Where(i => i.Group == g).OrderBy(i => Rank(Effective(i))))
         healthBody.Children.Add(HealthCard(it));
     }
   }
@@ -256,7 +254,7 @@ public partial class MainWindow
   FrameworkElement HealthActions(HealthItem it)
   {
     var row = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-    string ef = Eff(it);
+    string ef = Effective(it);
     // An acknowledged problem only gets the undo control. Show the fix while the problem is still live,
     // and for the memory test and BIOS notes.
     bool needsAttention = ef is "bad" or "warn" || ef == "info" && it.Id is "memtest" or "bios";
@@ -348,8 +346,8 @@ public partial class MainWindow
     sens.Status = cpu >= 95 || gpu >= 95 ? "bad"
                 : cpu >= 85 || gpu >= 88 || hottestDrive >= 65 ? "warn" : "ok";
     var bits = new List<string>();
-    if (cpu is double) bits.Add($"processor {(double)cpu:0} °C");
-    if (gpu is double) bits.Add($"graphics {(double)gpu:0} °C");
+    if (cpu is double) bits.Add($"processor {cpu:0} °C");
+    if (gpu is double) bits.Add($"graphics {gpu:0} °C");
     if (hottestDrive > 0) bits.Add($"hottest drive {hottestDrive:0} °C");
     var fans = readings.Where(x => x.Kind == "Fan").ToList();
     if (fans.Count > 0) bits.Add($"{fans.Count} fan(s) turning");
@@ -369,7 +367,7 @@ public partial class MainWindow
     var readings = await Task.Run(Sensors.Read);
     var t = new TableData { Title = "Temperatures and fans", Columns = new[] { "Part", "Sensor", "Reading", "Verdict" },
                             Note = readings.Count == 0 ? Sensors.Error
-                                   : "Live readings from the PC's own sensors. As a guide: a processor or graphics chip under 80 °C is comfortable, 85 to 95 °C is hot, and above 95 °C it will slow itself down or switch off. Drives should stay under 60 °C." } ;
+                                   : "Live readings from the PC's own sensors. As a guide: a processor or graphics chip under 80 °C is comfortable, 85 to 95 °C is hot, and above 95 °C it will slow itself down or switch off. Drives should stay under 60 °C." };
     foreach (var r in readings.OrderBy(x => x.Kind == "Fan").ThenBy(x => x.Device))
       t.Rows.Add(new[] { r.Device, r.Name, r.Kind == "Fan" ? $"{r.Value:0} rpm" : $"{r.Value:0.#} °C",
                          r.Kind == "Fan" ? "" : r.Value >= (r.Kind == "Drive" ? 65 : 95) ? "Problem" : r.Value >= (r.Kind == "Drive" ? 55 : 85) ? "Check" : "Good" });

@@ -221,7 +221,6 @@ public partial class MainWindow
         return b;
     }
 
-    // ----- SHARED: PRIVACY -----
     FrameworkElement BuildPrivacy()
     {
         // The remove button stays disabled until a scan has found something to remove.

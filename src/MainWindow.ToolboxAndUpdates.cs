@@ -141,7 +141,7 @@ namespace CareDesk
                 {
                     // The status is used as the CSS class, so bad, warn, ok and info pick up the
                     // coloured borders set in the style block.
-                    sb.Append($"<div class=\"i {h.Status}\"><div class=\"s\">{Look(h.Status).Item2}</div><strong>{H(h.Title)}</strong><div>{H(h.Summary)}</div>");
+                    sb.Append($"<div class=\"i {h.Status}\"><div class=\"s\">{Look(h.Status).Label}</div><strong>{H(h.Title)}</strong><div>{H(h.Summary)}</div>");
                     if (!string.IsNullOrWhiteSpace(h.Advice))
                         sb.Append($"<div class=\"a\"><strong>What to do:</strong> {H(h.Advice)}</div>");
                     if (!string.IsNullOrWhiteSpace(h.Detail))
@@ -241,13 +241,13 @@ namespace CareDesk
                     bulk.Children.Add(Small("Tick security updates", () =>
                     {
                         foreach (var r in updateRows)
-                            r.Item1.IsChecked = UpdateRules.IsSecurity(r.Item3);
+                            r.Box.IsChecked = UpdateRules.IsSecurity(r.Id);
                     }));
                 }
                 var tickAll = Small("Tick all", () =>
                 {
                     foreach (var r in updateRows)
-                        r.Item1.IsChecked = true;
+                        r.Box.IsChecked = true;
                 });
                 // The left margin is only needed when a button sits before Tick all.
                 if (bulk.Children.Count > 0)
@@ -257,7 +257,7 @@ namespace CareDesk
                 var untickAll = Small("Untick all", () =>
                 {
                     foreach (var r in updateRows)
-                        r.Item1.IsChecked = false;
+                        r.Box.IsChecked = false;
                 });
                 untickAll.Margin = new Thickness(10, 0, 0, 0);
                 bulk.Children.Add(untickAll);
@@ -323,8 +323,6 @@ namespace CareDesk
                 AutomationProperties.SetName(ignore, "Ignore updates for " + v[0]);
 
                 updateList.Children.Add(Ui.Card(grid, 14));
-                // The tuple holds the tick box, name, id, current version and new version;
-                // UpdateSelected reads the id from Item3 and the versions from Item4 and Item5.
                 updateRows.Add((tick, v[0], v[1], v[2], v[3]));
             }
 
@@ -368,12 +366,12 @@ namespace CareDesk
         private void UpdateUpdateTotal()
         {
             // IsChecked is a nullable bool, so it is compared with true rather than used directly.
-            updateBtn.IsEnabled = updateRows.Any(r => r.Item1.IsChecked == true);
+            updateBtn.IsEnabled = updateRows.Any(r => r.Box.IsChecked == true);
         }
 
         private async Task UpdateSelected()
         {
-            var sel = updateRows.Where(r => r.Item1.IsChecked == true).ToList();
+            var sel = updateRows.Where(r => r.Box.IsChecked == true).ToList();
             if (sel.Count == 0) return;
 
             // Only one console job may run at a time.
@@ -384,19 +382,19 @@ namespace CareDesk
             }
             if (!Dialog.Confirm(this, $"Update {sel.Count} program(s)?",
                     "CareDesk will ask winget to download each update from the program's publisher and install it quietly, accepting the publisher's licence terms on your behalf. Close the programs being updated first. Some updates may ask Windows for permission.",
-                    sel.Select(r => $"{r.Item2}:  {r.Item4}  to  {r.Item5}"), "Update", false))
+                    sel.Select(r => $"{r.Name}:  {r.Current}  to  {r.Available}"), "Update", false))
                 return;
 
             int done = 0, failed = 0, n = 0;
             foreach (var row in sel)
             {
                 n++;
-                statusText.Text = $"Updating {row.Item2} ({n} of {sel.Count})...";
+                statusText.Text = $"Updating {row.Name} ({n} of {sel.Count})...";
                 // The id must match WingetId before it is put between quotes on the winget command
                 // line; an id that fails the check is counted as failed without running anything.
-                bool ok = WingetId.IsMatch(row.Item3 ?? "")
-                    && await updateConsole.Run("Updating " + row.Item2, "winget.exe",
-                        "upgrade --id \"" + row.Item3 + "\" --exact --source winget --silent --accept-package-agreements --accept-source-agreements --disable-interactivity",
+                bool ok = WingetId.IsMatch(row.Id ?? "")
+                    && await updateConsole.Run("Updating " + row.Name, "winget.exe",
+                        "upgrade --id \"" + row.Id + "\" --exact --source winget --silent --accept-package-agreements --accept-source-agreements --disable-interactivity",
                         false, n > 1) == 0;
                 // Only an exit code of 0 counts as a success.
                 if (ok) done++;

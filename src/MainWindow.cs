@@ -28,14 +28,12 @@ public partial class MainWindow : Window
     Button cleanBtn;
     CancellationTokenSource dupeCts;
 
-    // Startup page
+    // Start-up page
     StackPanel startupList;
-
-    // Monitor page
     StackPanel procHost;
     TextBlock startupStatus;
 
-    // Health check page
+    // Home page
     ArcGauge gScore, gCpu, gMem, gDisk;
     TextBlock scoreTitle, scoreText, cpuSub, memSub, diskSub, upText;
     StackPanel runHost, activityList;
@@ -44,7 +42,7 @@ public partial class MainWindow : Window
     DateTime tempAt = DateTime.MinValue;
     bool tempBusy;
 
-    // Big files page
+    // Disk space page
     StackPanel spaceList;
     TextBlock spacePath, spaceStatus;
     Button spaceUp;

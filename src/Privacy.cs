@@ -16,7 +16,7 @@ namespace CareDesk;
 public static class Privacy
 {
     // Tracking companies and the domains their cookies come from.
-    private const string List =
+    private const string TrackerList =
         "Google:doubleclick.net,googlesyndication.com,googleadservices.com,google-analytics.com,googletagmanager.com,googletagservices.com,adservice.google.com,adservice.google.co.uk,2mdn.net,admob.com;" +
         "Microsoft:clarity.ms,bat.bing.com,atdmt.com,adnxs.com,adnxs-simple.com;" +
         "Meta:atlassolutions.com,facebook.net;" +
@@ -80,15 +80,15 @@ public static class Privacy
     };
 
     /// <summary>
-    /// Turns the List text into a host-to-company map. Groups are split on ';' and hosts on ','. A
-    /// group with no ':' is skipped. A host named twice keeps the company of its last group.
+    /// Turns the TrackerList text into a host-to-company map. Groups are split on ';' and hosts on
+    /// ','. A group with no ':' is skipped. A host named twice keeps the company of its last group.
     /// </summary>
     private static Dictionary<string, string> Build()
     {
         // Matching ignores case, so hosts need not be lowercased here; Company lowercases its
         // input anyway.
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var group in List.Split(';'))
+        foreach (var group in TrackerList.Split(';'))
         {
             var cut = group.IndexOf(':');
             if (cut < 0) continue;
@@ -431,7 +431,7 @@ public static class Privacy
         // Reads the whole file with no sharing flags, so this can fail while the browser holds it.
         // A missing path or key leaves the document unchanged.
         var doc = JsonNode.Parse(File.ReadAllText(prefFile))!;
-        (((doc["profile"]?["content_settings"]?["exceptions"]?["notifications"])) as JsonObject)?.Remove(skipKey);
+        (doc["profile"]?["content_settings"]?["exceptions"]?["notifications"] as JsonObject)?.Remove(skipKey);
         // Serialises with the same options as RemoveNotify, so a fingerprint can be compared with
         // the file that RemoveNotify writes.
         var json = doc.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
@@ -488,7 +488,7 @@ public static class Privacy
     private static void NotifySelfTest(string dir, Action<bool, string> expect)
     {
         var pref = Path.Combine(dir, "Preferences");
-        var lock_ = Path.Combine(dir, "Cookies");
+        var lockFile = Path.Combine(dir, "Cookies");
 
         // Written with the escaping Chrome uses.
         File.WriteAllText(pref,
@@ -504,8 +504,8 @@ public static class Privacy
         expect(sites.Count == 2 && SiteName(sites[0]) == "bad-popups.example", "expected 2 websites allowed to notify, found " + sites.Count);
 
         // Removal has to refuse a browser that may still write this file.
-        using (new FileStream(lock_, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-            expect(RemoveNotify(pref, lock_, new[] { sites[0] }) != "", "a notification permission was changed while the browser was open");
+        using (new FileStream(lockFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            expect(RemoveNotify(pref, lockFile, new[] { sites[0] }) != "", "a notification permission was changed while the browser was open");
         // After a refused removal the file must match the original text byte for byte.
         expect(File.ReadAllText(pref) ==
             "{\"big\":13439167581996817,\"name\":\"Caf\\u00e9 <b>\"," +
@@ -516,7 +516,7 @@ public static class Privacy
             "\"geolocation\":{\"https://maps.example:443,*\":{\"setting\":1}}}},\"name\":\"Person 1\"}}",
             "the settings file changed although the browser was open");
 
-        var err = RemoveNotify(pref, lock_, new[] { sites[0] });
+        var err = RemoveNotify(pref, lockFile, new[] { sites[0] });
         expect(err == "", "removing a notification permission failed: " + err);
 
         sites = ReadNotify(pref);

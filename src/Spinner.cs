@@ -39,17 +39,17 @@ public class Spinner : FrameworkElement
     {
         // The radius is inset by half the stroke so the pen's outer edge stays inside the
         // element's bounds.
-        var o = Width / 2 - thick / 2;
+        var radius = Width / 2 - thick / 2;
         var cx = Width / 2;
         // a single arc from 12:00 going round three-quarters of the circle
         var pen = new Pen(brush, thick) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
         var g = new StreamGeometry();
         using (var ctx = g.Open())
         {
-            ctx.BeginFigure(new Point(cx, cx - o), false, false);
+            ctx.BeginFigure(new Point(cx, cx - radius), false, false);
             // Going clockwise from the top point to the left point with the large-arc flag set
             // draws the 270° arc.
-            ctx.ArcTo(new Point(cx - o, cx), new Size(o, o), 0, true, SweepDirection.Clockwise, true, false);
+            ctx.ArcTo(new Point(cx - radius, cx), new Size(radius, radius), 0, true, SweepDirection.Clockwise, true, false);
         }
         dc.DrawGeometry(null, pen, g);
     }

@@ -22,14 +22,14 @@ internal sealed class Sqlite : IDisposable
     [DllImport(D)] static extern IntPtr sqlite3_errmsg(IntPtr db);
     [DllImport(D)] static extern int sqlite3_busy_timeout(IntPtr db, int ms);
 
-    static byte[] Z(string s) => System.Text.Encoding.UTF8.GetBytes(s + "\0");
+    static byte[] NulTerminated(string s) => System.Text.Encoding.UTF8.GetBytes(s + "\0");
     string Msg() => db != IntPtr.Zero ? Marshal.PtrToStringUTF8(sqlite3_errmsg(db)) ?? "" : "the file could not be opened";
 
     public Sqlite(string file, bool write, bool create = false)
     {
         // Open flags are SQLite's: 1 for read-only, 2 for read-write, 6 for read-write plus
         // create.
-        int ok = sqlite3_open_v2(Z(file), out db, write ? (create ? 6 : 2) : 1, IntPtr.Zero);
+        int ok = sqlite3_open_v2(NulTerminated(file), out db, write ? (create ? 6 : 2) : 1, IntPtr.Zero);
         // The handle is closed even when opening fails, since SQLite can return one on error. The
         // message is read first, while the handle is still valid.
         if (ok != 0) { var m = Msg(); Dispose(); throw new IOException(m); }
@@ -44,7 +44,7 @@ internal sealed class Sqlite : IDisposable
     /// </summary>
     public void Query(string sql, Action<Func<int, string>, Func<int, long>> row)
     {
-        int r = sqlite3_prepare_v2(db, Z(sql), -1, out var st, IntPtr.Zero);
+        int r = sqlite3_prepare_v2(db, NulTerminated(sql), -1, out var st, IntPtr.Zero);
         if (r != 0) throw new IOException(Msg());
         try
         {
@@ -52,7 +52,7 @@ internal sealed class Sqlite : IDisposable
             // through.
             while ((r = sqlite3_step(st)) == 100)
                 row?.Invoke(i => Marshal.PtrToStringUTF8(sqlite3_column_text(st, i)) ?? "",
-                            i =>sqlite3_column_int64(st, i));
+                            i => sqlite3_column_int64(st, i));
             // Anything other than 101 (done) after stepping is an error. The statement is
             // finalized either way.
             if (r != 101) throw new IOException(Msg());
