@@ -271,21 +271,6 @@ public partial class MainWindow
         enc.Save(fs);
     }
 
-    async Task GrabShot(string name)
-    {
-        await Task.Delay(900);
-        var content = (FrameworkElement)Content;
-        // At 96 DPI one pixel equals one device-independent unit. The fractional part of the size
-        // is cut off.
-        var bmp = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight,
-                                         96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-        bmp.Render(content);
-        var enc = new PngBitmapEncoder();
-        enc.Frames.Add(BitmapFrame.Create(bmp));
-        using var f = File.Create(Path.Combine(shotDir, name + ".png"));
-        enc.Save(f);
-    }
-
     async Task Prove(string name, Func<Task> f)
     {
         // Failures are logged rather than rethrown, so one failing self-test does not stop the

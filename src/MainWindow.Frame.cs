@@ -291,7 +291,7 @@ public partial class MainWindow
         foreach (var name in pages.Keys.ToList())
         {
             Show(name);
-            await GrabShot(name);
+            await SnapTo(shotDir, name);
         }
         await Prove("tracker removal and notification edit", () => Task.Run(Privacy.SelfTest));
         File.WriteAllText(System.IO.Path.Combine(shotDir, "self-test.txt"), log.ToString());
