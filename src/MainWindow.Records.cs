@@ -1,20 +1,3 @@
-using FormsColor = System.Drawing.Color;
-using System.Drawing;
-using System.IO;
-using System.Windows.Forms;
-using System.Windows.Shell;
-using System.Security.Principal;
-using System.IO.Compression;
-using System.Text.Json;
-using WinFormsApp      = System.Windows.Forms.Application;
-using WinFormsClipboard = System.Windows.Forms.Clipboard;
-using WinFormsTextBox  = System.Windows.Forms.TextBox;
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
-
 namespace CareDesk;
 
 public partial class MainWindow : Window

@@ -5,10 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Brushes = System.Windows.Media.Brushes;
-using Color = System.Windows.Media.Color;
-using Point = System.Windows.Point;
-using ProgressBar = System.Windows.Controls.ProgressBar;
 
 namespace CareDesk;
 
